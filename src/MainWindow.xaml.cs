@@ -2325,6 +2325,7 @@ namespace BKScope
                 src_signalFreq = Convert.ToUInt32(txtStartFreq.Text);
             }
 
+            stopUiDeque = false;
             Task capt = new Task(DequeueProc);
             capt.Start();
 
