@@ -139,6 +139,7 @@ namespace BKScope
 
 
             bool retry;
+            Task capt;
             // 스코프 설정
             {
                 // At this point samplecount still holds the previous run's value (zero on the
@@ -153,9 +154,9 @@ namespace BKScope
                 }
                 else if (status == (uint)PSImports.StatusCodes.PICO_INVALID_HANDLE)
                 {
-                    // A stale handle is reopened, but timeInterval keeps its initial value of 1 in
-                    // that case.
+                    // A stale handle is reopened and the interval is asked for again on the new one.
                     OpenPicoscope(_resolution);
+                    status = PSImports.GetTimebase(_handle, _timebase, (int)samplecount, out timeInterval, out maxSamples, 0);
                 }
                 else if (status != (uint)PSImports.StatusCodes.PICO_OK)
                 {
@@ -205,9 +206,8 @@ namespace BKScope
                 // 100,000 samples each at 200 ns. The product is computed in uint.
                 samplecount = (uint)((duration * 1000) /measureInterval);
 
-                // The same two arrays are registered with the driver and enqueued on every pass,
-                // so DequeueProc must finish with one block before the next GetValues fills them
-                // again.
+                // The driver fills the same two arrays on every pass; a copy of them is enqueued,
+                // so the next GetValues never refills a block that DequeueProc still writes.
                 var buffers = new short[2][];
                 buffers[0] = new short[samplecount];
                 buffers[1] = new short[samplecount];
@@ -227,7 +227,7 @@ namespace BKScope
 
                 // The consumer starts before the first block so that writing files runs in
                 // parallel with the next capture.
-                Task capt = new Task(DequeueProc);
+                capt = new Task(DequeueProc);
                 capt.Start();
                 int capturedCount = 0;
                 while (_run)
@@ -302,7 +302,7 @@ namespace BKScope
                             {
                                 // Only blocks read with PICO_OK are queued and counted toward
                                 // AutoStopCount.
-                                measuredDataQueue.Enqueue(buffers);
+                                measuredDataQueue.Enqueue(new short[][] { (short[])buffers[0].Clone(), (short[])buffers[1].Clone() });
                                 capturedCount++;
                             }
                             catch (Exception err)
@@ -335,8 +335,10 @@ namespace BKScope
             Logger.Instance.Write("Block capture stopped.\r\n");
 
             // Set last, after the device is stopped, so DequeueProc with an external trigger
-            // writes every queued block before it exits.
+            // writes every queued block before it exits. The task waits for it, so a new Start
+            // never runs beside a consumer that still drains.
             stopUiDeque = true;
+            capt.Wait();
         }
 
         /// <summary>
@@ -516,85 +518,87 @@ namespace BKScope
 
                         // Opened in append mode, so running again into the same folder adds to
                         // existing numbered files.
-                        TextWriter writer = new StreamWriter(IOpath, true);
-                        for (ulong smp = 0; smp < samplecount; smp++)
+                        using (TextWriter writer = new StreamWriter(IOpath, true))
                         {
-                            int ch1 = mData[0][smp] * inputRanges[psRange] / max_value;
-                            int ch2 = mData[1][smp] * inputRanges[psRange] / max_value;
+                            for (ulong smp = 0; smp < samplecount; smp++)
+                            {
+                                int ch1 = mData[0][smp] * inputRanges[psRange] / max_value;
+                                int ch2 = mData[1][smp] * inputRanges[psRange] / max_value;
                             
-                            // Only samples inside the step's peak window are taken into the peak
-                            // and minimum.
-                            if ( (boundary[bound_cnt] + end_dropout <= smp) && (smp <  boundary[bound_cnt] + end_dropout + front_dropout) )
-                            {
+                                // Only samples inside the step's peak window are taken into the peak
+                                // and minimum.
+                                if ( (boundary[bound_cnt] + end_dropout <= smp) && (smp <  boundary[bound_cnt] + end_dropout + front_dropout) )
+                                {
                                 
-                                if (ch1 < ValidMax && ch1 > max)
-                                {
-                                    max = ch1;
-                                    maxdx = smp;
-                                }
-                                if (tmax > ch1)
-                                    tmax = ch1;
-                            }
-
-                            // Closes a step at its end boundary, or at the last sample if the
-                            // block ends earlier.
-                            if (smp >= boundary[bound_cnt + 1] || (smp == samplecount - 1))
-                            {
-                                mindx = maxdx;
-                                // Channel B is searched within ±1 µs of the channel A peak for its
-                                // own peak below ValidMax, starting from the value at maxdx.
-                                min = mData[1][maxdx] * inputRanges[psRange] / max_value;
-
-                                ulong left;
-                                // Clamps the left edge at 0 so a peak near the start does not go
-                                // below the first sample.
-                                if ((ulong)maxdx >= (ulong)diff)
-                                    left = (ulong)(maxdx - (ulong)diff);
-                                else
-                                    left = 0;
-
-                              for (ulong j = left ; j < (ulong)((long)maxdx + diff); j++)
-                                {
-                                    int tmp_max = mData[1][j] * inputRanges[psRange] / max_value;
-                                    if (tmp_max < ValidMax && tmp_max > min)
+                                    if (ch1 < ValidMax && ch1 > max)
                                     {
-                                        min = tmp_max;
-                                        mindx = j;
+                                        max = ch1;
+                                        maxdx = smp;
                                     }
+                                    if (tmax > ch1)
+                                        tmax = ch1;
                                 }
-                                // Four values per step; after all 16 steps the line has 64 values
-                                // followed by the sampling rate.
-                                csv += string.Format("{0},{1},{2},{3},", max, tmax, maxdx, mindx);
 
-                                //reset and stepforwards
+                                // Closes a step at its end boundary, or at the last sample if the
+                                // block ends earlier; samples after the 16th step close none.
+                                if (bound_cnt < 16 && (smp >= boundary[bound_cnt + 1] || (smp == samplecount - 1)))
+                                {
+                                    mindx = maxdx;
+                                    // Channel B is searched within ±1 µs of the channel A peak for its
+                                    // own peak below ValidMax, starting from the value at maxdx.
+                                    min = mData[1][maxdx] * inputRanges[psRange] / max_value;
 
-                                int maxAfter = mData[0][smp] * inputRanges[psRange] / max_value;
-                                if (maxAfter < ValidMax )
-                                    max = maxAfter;
-                                else
-                                    max = 0;
+                                    ulong left;
+                                    // Clamps the left edge at 0 so a peak near the start does not go
+                                    // below the first sample.
+                                    if ((ulong)maxdx >= (ulong)diff)
+                                        left = (ulong)(maxdx - (ulong)diff);
+                                    else
+                                        left = 0;
+
+                                  for (ulong j = left ; j < (ulong)((long)maxdx + diff); j++)
+                                    {
+                                        int tmp_max = mData[1][j] * inputRanges[psRange] / max_value;
+                                        if (tmp_max < ValidMax && tmp_max > min)
+                                        {
+                                            min = tmp_max;
+                                            mindx = j;
+                                        }
+                                    }
+                                    // Four values per step; after all 16 steps the line has 64 values
+                                    // followed by the sampling rate.
+                                    csv += string.Format("{0},{1},{2},{3},", max, tmax, maxdx, mindx);
+
+                                    //reset and stepforwards
+
+                                    int maxAfter = mData[0][smp] * inputRanges[psRange] / max_value;
+                                    if (maxAfter < ValidMax )
+                                        max = maxAfter;
+                                    else
+                                        max = 0;
                                 
-                                tmax = maxAfter;
-                                maxdx = smp;
-                                mindx = smp;
-                                bound_cnt++;
+                                    tmax = maxAfter;
+                                    maxdx = smp;
+                                    mindx = smp;
+                                    bound_cnt++;
+                                }
+
+                                str = ch1.ToString() + "," + ch2.ToString();
+
+                                writer.WriteLine(str);
                             }
-
-                            str = ch1.ToString() + "," + ch2.ToString();
-
-                            writer.WriteLine(str);
-                        }
 
                         
                      
-                        // The max file is opened and closed once per block, so each block's line
-                        // is on disk before the next block.
-                        using (TextWriter maxWriter = new StreamWriter(maxValFile, true))
-                        {
-                            maxWriter.WriteLine(csv + samplingRate);
-                            maxWriter.Close();
+                            // The max file is opened and closed once per block, so each block's line
+                            // is on disk before the next block.
+                            using (TextWriter maxWriter = new StreamWriter(maxValFile, true))
+                            {
+                                maxWriter.WriteLine(csv + samplingRate);
+                                maxWriter.Close();
+                            }
+                            writer.Close();
                         }
-                        writer.Close();
                     }
 
                     // Yields the thread while the queue is empty instead of spinning without
@@ -1934,16 +1938,17 @@ namespace BKScope
         /// <summary>
         /// Checks the inputs, opens the device if needed and starts BlockCaptureProc. A capture
         /// still running is stopped and waited for first, so two capture loops never share the
-        /// device or the queue.
+        /// device or the queue. The wait is an await, so the UI thread stays free for the
+        /// Dispatcher.Invoke calls of the running tasks.
         /// </summary>
-        private void Start_Click(object sender, RoutedEventArgs e)
+        private async void Start_Click(object sender, RoutedEventArgs e)
         {
             if(captureTask != null)
                 if (captureTask.Status == TaskStatus.Running)
                 {
                     _run = false;
                     canceled = true;
-                    captureTask.Wait();
+                    await captureTask;
                 }
 
             // Blocks left from a previous run are dropped before a new run.
@@ -2022,8 +2027,7 @@ namespace BKScope
 
         /// <summary>
         /// Opens the first device at the given resolution. A missing power supply or a USB 2 port
-        /// is acknowledged and the status is not rechecked, and in that case false is returned even
-        /// though a handle was set.
+        /// is acknowledged, and true is returned when the driver accepts that power source.
         /// </summary>
         private bool OpenPicoscope(PSImports.DeviceResolution resolution)
         {
@@ -2035,7 +2039,10 @@ namespace BKScope
                 status = PSImports.OpenUnit(out _handle, null, resolution);
                 if (status == (uint)PSImports.StatusCodes.PICO_POWER_SUPPLY_NOT_CONNECTED ||
                     status == (uint)PSImports.StatusCodes.PICO_USB3_0_DEVICE_NON_USB3_0_PORT)
+                {
                     status = PSImports.ChangePowerSource(_handle, status);
+                    bRet = status == (uint)PSImports.StatusCodes.PICO_OK;
+                }
                 else if (status != (uint)PSImports.StatusCodes.PICO_OK)
                 {
                     Logger.Instance.Write("Cannot open device error code: " + status.ToString());
@@ -2100,6 +2107,8 @@ namespace BKScope
             {
                 MemoryStream ms = new MemoryStream();
                 bitmap.Save(ms, ImageFormat.Png);
+                // Every resource access makes a new bitmap, so it is released once copied.
+                bitmap.Dispose();
                 bmpFrame = BitmapFrame.Create(ms);
 
                 // 2. 페인팅
@@ -2228,13 +2237,20 @@ namespace BKScope
             return count;
         }
         /// <summary>
-        /// Stops both tasks by flags and closes the device handle; the tasks are not waited for.
+        /// Stops both tasks by flags and closes the device handle. While the capture task runs, the
+        /// closing is put off and the window closes again once the task has ended.
         /// </summary>
         private void Window_Closing(Object sender, System.ComponentModel.CancelEventArgs e)
         {
             _run = false;
             canceled = true;
             stopUiDeque = true;
+            if (captureTask != null && !captureTask.IsCompleted)
+            {
+                e.Cancel = true;
+                captureTask.ContinueWith(t => Dispatcher.BeginInvoke(new Action(Close)));
+                return;
+            }
             PSImports.CloseUnit(this._handle);
         }
         // Window Resize Events ///////////////////////////////////////////
@@ -2404,10 +2420,12 @@ namespace BKScope
                             CreateDirectory(dir);
                             TextWriter tw = new StreamWriter(dir + "\\" + cnt.ToString() + ".csv", true);
                             // The loop is bounded by the byte length, an upper bound on the line
-                            // count; past the end ReadLine returns null.
+                            // count; it ends when ReadLine returns null at the end of the file.
                             for (int i = 0; i < lLen; i++)
                             {
                                 line = sr.ReadLine();
+                                if (line == null)
+                                    break;
                                 tw.WriteLine(line);
                                 i1++;
 
