@@ -88,7 +88,7 @@ namespace BKScope
         /// Called by the driver when a block finishes. A cancelled block does not mark data ready,
         /// so the loop never reads a buffer that was stopped part way.
         /// </summary>
-        private void BlockCallback(short handle, short status, IntPtr pVold)
+        private void BlockCallback(short handle, short status, IntPtr pVoid)
         {
             if(status != (short)PSImports.StatusCodes.PICO_CANCELLED)
                 _ready = true;
