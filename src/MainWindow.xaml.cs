@@ -486,8 +486,8 @@ namespace BKScope
                     {
                         // triggerCount names the per-block file, so block n is written to n.csv.
                         triggerCount++;
-                        int bound_cnt = 0, tmax, max, min;
-                        ulong mindx = 0, maxdx = 0;
+                        int bound_cnt = 0, min, max, maxB;
+                        ulong maxBdx = 0, maxdx = 0;
                         string csv = "";
                         // Number of samples in 1000 ns, the half width of the channel B search
                         // around the channel A peak. Example: 1000 / 200 = 5 samples.
@@ -501,7 +501,7 @@ namespace BKScope
                         // 1000 / 32512 = 500 mV on the 1 V range. The product is done in int, so
                         // it does not overflow a short.
                         int maxFirst = mData[0][dropout_A] * inputRanges[psRange] / max_value;
-                        tmax = maxFirst;
+                        min = maxFirst;
                         if (maxFirst < ValidMax)
                             max = maxFirst;
                         else
@@ -535,18 +535,18 @@ namespace BKScope
                                         max = ch1;
                                         maxdx = smp;
                                     }
-                                    if (tmax > ch1)
-                                        tmax = ch1;
+                                    if (min > ch1)
+                                        min = ch1;
                                 }
 
                                 // Closes a step at its end boundary, or at the last sample if the
                                 // block ends earlier; samples after the 16th step close none.
                                 if (bound_cnt < 16 && (smp >= boundary[bound_cnt + 1] || (smp == samplecount - 1)))
                                 {
-                                    mindx = maxdx;
+                                    maxBdx = maxdx;
                                     // Channel B is searched within ±1 µs of the channel A peak for its
                                     // own peak below ValidMax, starting from the value at maxdx.
-                                    min = mData[1][maxdx] * inputRanges[psRange] / max_value;
+                                    maxB = mData[1][maxdx] * inputRanges[psRange] / max_value;
 
                                     ulong left;
                                     // Clamps the left edge at 0 so a peak near the start does not go
@@ -559,15 +559,15 @@ namespace BKScope
                                   for (ulong j = left ; j < (ulong)((long)maxdx + diff); j++)
                                     {
                                         int tmp_max = mData[1][j] * inputRanges[psRange] / max_value;
-                                        if (tmp_max < ValidMax && tmp_max > min)
+                                        if (tmp_max < ValidMax && tmp_max > maxB)
                                         {
-                                            min = tmp_max;
-                                            mindx = j;
+                                            maxB = tmp_max;
+                                            maxBdx = j;
                                         }
                                     }
                                     // Four values per step; after all 16 steps the line has 64 values
                                     // followed by the sampling rate.
-                                    csv += string.Format("{0},{1},{2},{3},", max, tmax, maxdx, mindx);
+                                    csv += string.Format("{0},{1},{2},{3},", max, min, maxdx, maxBdx);
 
                                     //reset and stepforwards
 
@@ -577,9 +577,9 @@ namespace BKScope
                                     else
                                         max = 0;
                                 
-                                    tmax = maxAfter;
+                                    min = maxAfter;
                                     maxdx = smp;
-                                    mindx = smp;
+                                    maxBdx = smp;
                                     bound_cnt++;
                                 }
 
