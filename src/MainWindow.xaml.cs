@@ -367,12 +367,12 @@ namespace BKScope
                 // matches the pair where it is the lower value.
                 if (PS_SamplingRate[i] > hz && hz >= PS_SamplingRate[i + 1])
                 {
-                    ulong diff1 = (ulong)(PS_SamplingRate[i] - hz);
-                    long diff2 = (long)(hz - PS_SamplingRate[i + 1]);
+                    ulong diff1 = PS_SamplingRate[i] - hz;
+                    long diff2 = hz - PS_SamplingRate[i + 1];
 
                     var select = (diff1 > (ulong)diff2) ? (i + 1) : i;
                     _timebase = (uint)select;
-                    samplingRate = GetUnitString((double)PS_SamplingRate[select], "");
+                    samplingRate = GetUnitString(PS_SamplingRate[select], "");
                     SetText(txtSamplingRate, samplingRate, false);
                     break;
 
@@ -384,7 +384,7 @@ namespace BKScope
             // the lowest rate but _timebase is left as it was.
             if (i == PS_SamplingRate.Length - 1)
             {
-                string sr = GetUnitString((double)PS_SamplingRate[i], "");
+                string sr = GetUnitString(PS_SamplingRate[i], "");
                 SetText(txtSamplingRate, sr, false);
                 Logger.Instance.Write("timebase not found!");
             }
@@ -551,8 +551,8 @@ namespace BKScope
                                     ulong left;
                                     // Clamps the left edge at 0 so a peak near the start does not go
                                     // below the first sample.
-                                    if ((ulong)maxdx >= (ulong)diff)
-                                        left = (ulong)(maxdx - (ulong)diff);
+                                    if (maxdx >= (ulong)diff)
+                                        left = maxdx - (ulong)diff;
                                     else
                                         left = 0;
 
@@ -1852,7 +1852,7 @@ namespace BKScope
                     BKMessageBox.ShowDialog("분해능을 선택하세요");
                     return;
                 }
-                _resolution = (PSImports.DeviceResolution)(uint)cmbResolution.SelectedIndex;
+                _resolution = (PSImports.DeviceResolution)cmbResolution.SelectedIndex;
 
             try {
                 status = PSImports.OpenUnit(out _handle, null, _resolution);
@@ -1959,7 +1959,7 @@ namespace BKScope
                 BKMessageBox.ShowDialog("분해능을 선택하세요");
                 return;
             }
-            _resolution = (PSImports.DeviceResolution) (uint) cmbResolution.SelectedIndex;
+            _resolution = (PSImports.DeviceResolution)cmbResolution.SelectedIndex;
 
             if (txtSamplingRate.Text == "")
             {
@@ -2330,7 +2330,7 @@ namespace BKScope
             Logger.Instance.Write(string.Format("Range : {0},\t Use Trigger : {1},\t Duration : {2}ms,\t Output Path : {3}", cmbRange.Text, bExtTrigger, duration, outputFolder));
 
 
-            _resolution = (PSImports.DeviceResolution)(uint)cmbResolution.SelectedIndex;
+            _resolution = (PSImports.DeviceResolution)cmbResolution.SelectedIndex;
             int bondRate = (int)UnitToDouble(txtSamplingRate.Text);
             // Sample interval in ns from the typed rate. Example: "5M" gives 1,000,000,000 /
             // 5,000,000 = 200 ns.
