@@ -396,28 +396,28 @@ namespace BKScope
         /// </summary>
         public string GetUnitString(double value, string unit)
         {
-            string returnValueVal = "";
+            string returnValue = "";
 
             // Digit count of the integer part: floor(log10) + 1, so 999 gives 3 and 1000 gives 4.
-            int tmpInt = (int)(Math.Log10(Math.Abs(value)) + 1);
+            int digitCount = (int)(Math.Log10(Math.Abs(value)) + 1);
 
-            if (tmpInt <= 3)
+            if (digitCount <= 3)
             {
-                returnValueVal = value.ToString() + unit;
+                returnValue = value.ToString() + unit;
             }
-            else if (tmpInt > 3 & tmpInt <= 6)
+            else if (digitCount > 3 & digitCount <= 6)
             {
-                returnValueVal = (value / 1000).ToString() + "k" + unit;
+                returnValue = (value / 1000).ToString() + "k" + unit;
             }
-            else if (tmpInt > 6 & tmpInt <= 9)
+            else if (digitCount > 6 & digitCount <= 9)
             {
-                returnValueVal = (value / 1000000).ToString() + "M" + unit;
+                returnValue = (value / 1000000).ToString() + "M" + unit;
             }
-            else if (tmpInt > 9)
+            else if (digitCount > 9)
             {
-                returnValueVal = (value / 1000000000).ToString() + "G" + unit;
+                returnValue = (value / 1000000000).ToString() + "G" + unit;
             }
-            return returnValueVal;
+            return returnValue;
         }
 
         /// <summary>
@@ -1775,10 +1775,10 @@ namespace BKScope
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            string[] resms = new string[] { "8-bit", "12-bit", "14-bit", "15-bit", "16-bit" };
-            for (int i = 0; i < resms.Length; i++)
+            string[] resolutions = new string[] { "8-bit", "12-bit", "14-bit", "15-bit", "16-bit" };
+            for (int i = 0; i < resolutions.Length; i++)
             {
-                cmbResolution.Items.Add(resms[i]);
+                cmbResolution.Items.Add(resolutions[i]);
             }
             string[] ranges = new string[] { "10mV", "20mV", "50mV", "100mV", "200mV", "500mV", "1V", "2V", "5V", "10V", "20V" };
             for (int i = 0; i < ranges.Length; i++)
@@ -2331,10 +2331,10 @@ namespace BKScope
 
 
             _resolution = (PSImports.DeviceResolution)cmbResolution.SelectedIndex;
-            int bondRate = (int)UnitToDouble(txtSamplingRate.Text);
+            int samplingRateHz = (int)UnitToDouble(txtSamplingRate.Text);
             // Sample interval in ns from the typed rate. Example: "5M" gives 1,000,000,000 /
             // 5,000,000 = 200 ns.
-            measureInterval = 1000000000 / bondRate;
+            measureInterval = 1000000000 / samplingRateHz;
             samplecount = (uint)((duration * 1000) / measureInterval);
             if (txtStartFreq.Text != "")
             {
@@ -2386,11 +2386,10 @@ namespace BKScope
             if (openFileDialog.ShowDialog() == true)
             {
                 // Open document
-                string folderName = openFileDialog.FileName;
-                string input = folderName;
+                string fileName = openFileDialog.FileName;
 
-                int bondRate = (int)UnitToDouble(txtSamplingRate.Text);
-                measureInterval = 1000000000 / bondRate;
+                int samplingRateHz = (int)UnitToDouble(txtSamplingRate.Text);
+                measureInterval = 1000000000 / samplingRateHz;
 
             // boundaries of each step
                         uint[] boundary = new uint[17];
@@ -2408,7 +2407,7 @@ namespace BKScope
                         // 20,000,000 * 16
 
                 int i1 = 0;
-                        using (StreamReader sr = new StreamReader(input))
+                        using (StreamReader sr = new StreamReader(fileName))
                         {
                             string line;
                             long lLen = sr.BaseStream.Length;
@@ -2416,7 +2415,7 @@ namespace BKScope
                             // section progress
 
                             int cnt = 1;
-                            string dir = Path.GetDirectoryName(folderName) + "\\splited" + Path.GetFileNameWithoutExtension(folderName);
+                            string dir = Path.GetDirectoryName(fileName) + "\\splited" + Path.GetFileNameWithoutExtension(fileName);
                             CreateDirectory(dir);
                             TextWriter tw = new StreamWriter(dir + "\\" + cnt.ToString() + ".csv", true);
                             // The loop is bounded by the byte length, an upper bound on the line
