@@ -597,7 +597,6 @@ namespace BKScope
                                 maxWriter.WriteLine(csv + samplingRate);
                                 maxWriter.Close();
                             }
-                            writer.Close();
                         }
                     }
 
